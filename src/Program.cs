@@ -1,4 +1,6 @@
+#if WINDOWS
 using System.Windows.Forms;
+#endif
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;
@@ -43,9 +45,14 @@ static class Program
         // A second launch exits quietly with code 0 and does nothing else.
         if (!first) return 0;   // already running
 
+#if WINDOWS
         ApplicationConfiguration.Initialize();
         using var ctx = new TrayApplicationContext(appArgs);
         Application.Run(ctx);
+#else
+        // There is no tray outside Windows: the same host runs headless.
+        BuildApp(appArgs).Run();
+#endif
         return 0;
     }
 

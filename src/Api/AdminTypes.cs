@@ -16,3 +16,5 @@ public record PortRequest(int Port);
 public record DiscoverySettingsRequest(bool? Advertise, string DisplayName);
 
 public record FavouriteRequest(string Type, long Id, bool Value);
+
+public record PhotoUrlRequest(string Url);

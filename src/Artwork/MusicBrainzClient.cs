@@ -15,3 +15,11 @@ public sealed record MbArtistInfo(
 public sealed record MbReleaseGroupInfo(
     List<MbGenre> Genres,
     int? Year);
+
+/// <summary>A MusicBrainz genre with its vote count.</summary>
+public sealed record MbGenre(string Name, int Count);
+
+/// <summary>
+/// The ids of a matched release; any of them may be null when MusicBrainz left it out.
+/// </summary>
+public sealed record MbRelease(string? ReleaseMbid, string? ReleaseGroupMbid, string? ArtistMbid);

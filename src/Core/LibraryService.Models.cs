@@ -179,3 +179,84 @@ public sealed class PhotoEnrichStatus
     public long StartedMs { get; set; }
     public long FinishedMs { get; set; }
 }
+
+/// <summary>
+/// Tag pass progress; Classified counts artists given a kind or a gender, YearsAdded albums whose
+/// year was filled.
+/// </summary>
+public sealed class TagEnrichStatus
+{
+    public EnrichState State { get; set; }
+    public string? Phase { get; set; }
+    public int Total { get; set; }
+    public int Processed { get; set; }
+    public int GenresAdded { get; set; }
+    public int Classified { get; set; }
+    public int YearsAdded { get; set; }
+    public int NotFound { get; set; }
+    public int Errors { get; set; }
+    public string? Current { get; set; }
+    public long StartedMs { get; set; }
+    public long FinishedMs { get; set; }
+}
+
+/// <summary>
+/// Find-missing-artwork progress; Found counts albums and artists that got at least one image.
+/// </summary>
+public sealed class ArtworkEnrichStatus
+{
+    public EnrichState State { get; set; }
+    public string? Phase { get; set; }
+    public int Total { get; set; }
+    public int Processed { get; set; }
+    public int Found { get; set; }
+    public int NotFound { get; set; }
+    public int Errors { get; set; }
+    public string? Current { get; set; }
+    public long StartedMs { get; set; }
+    public long FinishedMs { get; set; }
+}
+
+/// <summary>One enrichment_tags row: type is genre, kind or gender (see TagType).</summary>
+public sealed class EntityTag
+{
+    public string Type { get; set; } = "";
+    public string Value { get; set; } = "";
+    public int Score { get; set; }
+}
+
+public sealed class ArtistTagRow
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = "";
+    public string? Mbid { get; set; }
+}
+
+public sealed class AlbumTagRow
+{
+    public long Id { get; set; }
+    public string Title { get; set; } = "";
+    public string ArtistName { get; set; } = "";
+    public int? Year { get; set; }
+    public string? Mbid { get; set; }
+}
+
+/// <summary>
+/// An album with no cover file; TrackPath is its first present track, for the fingerprint lookup.
+/// </summary>
+public sealed class AlbumEnrichRow
+{
+    public long Id { get; set; }
+    public string Title { get; set; } = "";
+    public long ArtistId { get; set; }
+    public string ArtistName { get; set; } = "";
+    public string? TrackPath { get; set; }
+}
+
+public sealed class ArtistEnrichRow
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = "";
+    public string? Mbid { get; set; }
+    public int TrackCount { get; set; }
+}
