@@ -4,7 +4,7 @@ namespace Cylevio.Server.Tests;
 
 /// <summary>
 /// A small music library on disk: short silent WAV files tagged with TagLib in Artist/Album
-/// folders, a folder.jpg cover, a CD1/CD2 album, an album whose art is only embedded, a file that
+/// folders, a folder.jpg cover, a CD1/CD2 album, albums whose art is only embedded, a file that
 /// is not audio, and the same album under a second root.
 /// </summary>
 public sealed class Library
@@ -25,12 +25,14 @@ public sealed class Library
             Wav(Path.Combine(album, "03 - Long Road.wav"), seconds * 3, "Long Road", "Alpha Band", "First Light", 3, year: 1999);
             File.WriteAllBytes(Path.Combine(album, "folder.jpg"), Image(300, 200, SKEncodedImageFormat.Jpeg));
         }
-        File.WriteAllBytes(Path.Combine(Root1, "Alpha Band", "folder.jpg"), Image(500, 250, SKEncodedImageFormat.Jpeg));
         var set = Path.Combine(Root1, "Alpha Band", "Double Set");
         Wav(Path.Combine(set, "CD1", "01 - Side One.wav"), seconds, "Side One", "Alpha Band", "Double Set", 1, year: 2004);
         Wav(Path.Combine(set, "CD2", "01 - Side Two.wav"), seconds, "Side Two", "Alpha Band", "Double Set", 1, year: 2004);
         Wav(Path.Combine(Root1, "Beta Solo", "Ramón Sings", "01 - Señor Blue.wav"), seconds, "Señor Blue", "Beta Solo", "Ramón Sings", 1,
             picture: Image(120, 90, SKEncodedImageFormat.Png));
+        File.WriteAllBytes(Path.Combine(Root1, "Beta Solo", "folder.jpg"), Image(500, 250, SKEncodedImageFormat.Jpeg));
+        Wav(Path.Combine(Root1, "Gamma Trio", "Quiet Hours", "01 - Hush.wav"), seconds, "Hush", "Gamma Trio", "Quiet Hours", 1,
+            picture: Image(80, 80, SKEncodedImageFormat.Png));
         Broken = Path.Combine(Root1, "Misc", "Junk", "broken.mp3");
         Directory.CreateDirectory(Path.GetDirectoryName(Broken)!);
         File.WriteAllText(Broken, "this is not audio");

@@ -24,8 +24,8 @@ public class LibraryTests(LibraryFixture lib)
         var discs = (await lib.Tracks("Double Set")).Select(t => (int)t["discNo"]!).ToList();
         Assert.Equal(new[] { 1, 2 }, discs);
 
-        Assert.Equal(10, (int)(await Host.GetJsonAsync("/api/stats"))["tracks"]!);
-        Assert.Equal(10, (int)(await Host.GetJsonAsync("/api/dashboard"))["counts"]!["tracks"]!);
+        Assert.Equal(11, (int)(await Host.GetJsonAsync("/api/stats"))["tracks"]!);
+        Assert.Equal(11, (int)(await Host.GetJsonAsync("/api/dashboard"))["counts"]!["tracks"]!);
         var diag = await Host.GetJsonAsync("/api/diagnostics");
         Assert.Equal(1, (int)diag["unreadable"]!);
         Assert.Contains("broken.mp3", (string)diag["recentErrors"]![0]!["path"]!);
@@ -146,9 +146,9 @@ public class ScanTests
         await using var host = await TestHost.StartAsync(new[] { lib.Root1 }, root);
         var first = await host.ScanAsync();
         Assert.Equal(2, (int)first["state"]!);
-        Assert.Equal(7, (int)first["filesSeen"]!);
+        Assert.Equal(8, (int)first["filesSeen"]!);
         Assert.Equal(0, (int)first["tracksUpserted"]!);
-        Assert.Equal(7, (int)first["unchanged"]!);
+        Assert.Equal(8, (int)first["unchanged"]!);
 
         File.Delete(Path.Combine(lib.Root1, "Alpha Band", "First Light", "02 - Morning Run.wav"));
         await host.ScanAsync();
@@ -165,8 +165,8 @@ public class ScanTests
         var lib = new Library(root);
         await using var host = await TestHost.StartAsync(new[] { lib.Root1 }, root);
         var scan = await host.GetJsonAsync("/api/scan/status");
-        Assert.Equal(7, (int)scan["filesSeen"]!);
-        Assert.Equal(7, (int)scan["tracksUpserted"]!);
+        Assert.Equal(8, (int)scan["filesSeen"]!);
+        Assert.Equal(8, (int)scan["tracksUpserted"]!);
         Assert.Equal(1, (int)scan["errors"]!);
         var album = (await host.GetJsonAsync("/api/albums")).AsArray().First(a => (string)a!["title"]! == "First Light")!;
         Assert.Equal(1999, (int)album["year"]!);
