@@ -128,8 +128,11 @@ public sealed class ArtworkEnricher
             try
             {
                 var mbid = ar.Mbid ?? await sources.FindArtistMbidAsync(ar.Name, ct);
-                var art = mbid is null ? null : await sources.FetchFanartAsync(mbid, ct);
-                if (mbid is null || art is null) { s.NotFound++; s.Processed++; continue; }
+                if (mbid is null) { s.NotFound++; s.Processed++; continue; }
+                // Kept even when fanart.tv has nothing: the photo and tag passes look it up by MBID.
+                if (ar.Mbid is null) _repo.SetArtistMbidIfMissing(ar.Id, mbid);
+                var art = await sources.FetchFanartAsync(mbid, ct);
+                if (art is null) { s.NotFound++; s.Processed++; continue; }
 
                 // A thumb is only taken where the artist has none, so the folder's own picture stays.
                 var hasThumb = _repo.GetArtistAssetPath(ar.Id, "thumb") is not null;
