@@ -130,5 +130,15 @@ public class EnrichmentTests
         Assert.StartsWith("https://en.wikipedia.org/wiki/Delta_", (string)listed["sourceUrl"]!);
         Assert.Single(Directory.GetFiles(Path.Combine(host.Root, "data", "artwork", "wikipedia")));
         Assert.Equal((300, 400), await Art($"/api/art/artist/{delta}"));
+
+        // Clearing takes back the Wikipedia photos only.
+        var gamma = await Id(host, "/api/artists", "name", "Gamma Trio");
+        var form = new MultipartFormDataContent { { new ByteArrayContent(Library.Image(40, 40, SkiaSharp.SKEncodedImageFormat.Png)), "file", "g.png" } };
+        (await host.Http.PostAsync($"/api/photos/{gamma}/upload", form)).EnsureSuccessStatusCode();
+        Assert.Equal(1, (int)(await host.PostJsonAsync("/api/photos/clear", null)).Body!["removed"]!);
+        var after = (await host.GetJsonAsync("/api/photos/list"))["artists"]!.AsArray();
+        Assert.False((bool)after.First(a => (long)a!["id"]! == delta)!["hasPhoto"]!);
+        Assert.Equal("local", (string)after.First(a => (long)a!["id"]! == gamma)!["source"]!);
+        Assert.Empty(Directory.GetFiles(Path.Combine(host.Root, "data", "artwork", "wikipedia")));
     }
 }
