@@ -21,9 +21,6 @@ public class EnrichmentTests
         throw new TimeoutException(status);
     }
 
-    private static async Task<long> Id(TestHost host, string list, string field, string name) =>
-        (long)(await host.GetJsonAsync(list)).AsArray().First(x => (string)x![field]! == name)!["id"]!;
-
     private static async Task<List<string>> TagsAsync(TestHost host, string path) =>
         (await host.GetJsonAsync(path)).AsArray().Select(t => $"{t!["type"]}:{t["value"]}").ToList();
 
@@ -39,14 +36,14 @@ public class EnrichmentTests
         // Gamma Trio and Misc are unknown artists, Quiet Hours and Junk unknown albums.
         Assert.Equal(4, (int)done["notFound"]!);
 
-        var alpha = await Id(host, "/api/artists", "name", "Alpha Band");
+        var alpha = await host.IdAsync("/api/artists", "name", "Alpha Band");
         Assert.Equal(new[] { "kind:Group", "gender:Mixed", "genre:rock", "genre:indie rock" }, await TagsAsync(host, $"/api/artists/{alpha}/tags"));
-        var beta = await Id(host, "/api/artists", "name", "Beta Solo");
+        var beta = await host.IdAsync("/api/artists", "name", "Beta Solo");
         Assert.Equal(new[] { "kind:Solo", "gender:Male", "genre:folk" }, await TagsAsync(host, $"/api/artists/{beta}/tags"));
-        Assert.Empty(await TagsAsync(host, $"/api/artists/{await Id(host, "/api/artists", "name", "Gamma Trio")}/tags"));
-        var first = await Id(host, "/api/albums", "title", "First Light");
+        Assert.Empty(await TagsAsync(host, $"/api/artists/{await host.IdAsync("/api/artists", "name", "Gamma Trio")}/tags"));
+        var first = await host.IdAsync("/api/albums", "title", "First Light");
         Assert.Equal(new[] { "genre:rock", "genre:power pop" }, await TagsAsync(host, $"/api/albums/{first}/tags"));
-        var ramon = await Id(host, "/api/albums", "title", "Ramón Sings");
+        var ramon = await host.IdAsync("/api/albums", "title", "Ramón Sings");
         Assert.Equal(2011, (int)(await host.GetJsonAsync($"/api/albums/{ramon}"))["year"]!);
 
         // A rerun has nothing left to do: it only asks again about the four it could not find.
@@ -113,10 +110,10 @@ public class EnrichmentTests
         Assert.Equal(2, (int)done["state"]!);
 
         async Task<(int, int)> Art(string path) => Library.Size(await host.Http.GetByteArrayAsync(path));
-        Assert.Equal((400, 400), await Art($"/api/art/album/{await Id(host, "/api/albums", "title", "Double Set")}"));
-        Assert.Equal((400, 400), await Art($"/api/art/album/{await Id(host, "/api/albums", "title", "Ramón Sings")}"));
-        Assert.Equal((400, 400), await Art($"/api/art/album/{await Id(host, "/api/albums", "title", "Basement Tapes")}"));
-        var alpha = await Id(host, "/api/artists", "name", "Alpha Band");
+        Assert.Equal((400, 400), await Art($"/api/art/album/{await host.IdAsync("/api/albums", "title", "Double Set")}"));
+        Assert.Equal((400, 400), await Art($"/api/art/album/{await host.IdAsync("/api/albums", "title", "Ramón Sings")}"));
+        Assert.Equal((400, 400), await Art($"/api/art/album/{await host.IdAsync("/api/albums", "title", "Basement Tapes")}"));
+        var alpha = await host.IdAsync("/api/artists", "name", "Alpha Band");
         Assert.Equal((1280, 720), await Art($"/api/art/artist/{alpha}?type=backdrop"));
         Assert.Equal((800, 310), await Art($"/api/art/artist/{alpha}?type=logo"));
         Assert.NotNull((await host.GetJsonAsync("/api/dashboard"))["lastUpdated"]!["artwork"]);
@@ -124,7 +121,7 @@ public class EnrichmentTests
 
         Assert.Equal(HttpStatusCode.Accepted, (await host.Http.PostAsync("/api/photos/start", null)).StatusCode);
         Assert.Equal(2, (int)(await WaitDoneAsync(host, "/api/photos/status"))["state"]!);
-        var delta = await Id(host, "/api/artists", "name", "Delta");
+        var delta = await host.IdAsync("/api/artists", "name", "Delta");
         var listed = (await host.GetJsonAsync("/api/photos/list"))["artists"]!.AsArray().First(a => (long)a!["id"]! == delta)!;
         Assert.Equal("wikipedia", (string)listed["source"]!);
         Assert.StartsWith("https://en.wikipedia.org/wiki/Delta_", (string)listed["sourceUrl"]!);
@@ -132,7 +129,7 @@ public class EnrichmentTests
         Assert.Equal((300, 400), await Art($"/api/art/artist/{delta}"));
 
         // Clearing takes back the Wikipedia photos only.
-        var gamma = await Id(host, "/api/artists", "name", "Gamma Trio");
+        var gamma = await host.IdAsync("/api/artists", "name", "Gamma Trio");
         var form = new MultipartFormDataContent { { new ByteArrayContent(Library.Image(40, 40, SkiaSharp.SKEncodedImageFormat.Png)), "file", "g.png" } };
         (await host.Http.PostAsync($"/api/photos/{gamma}/upload", form)).EnsureSuccessStatusCode();
         Assert.Equal(1, (int)(await host.PostJsonAsync("/api/photos/clear", null)).Body!["removed"]!);

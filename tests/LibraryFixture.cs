@@ -17,11 +17,9 @@ public sealed class LibraryFixture : IAsyncLifetime
 
     public async Task DisposeAsync() => await Host.DisposeAsync();
 
-    public async Task<long> ArtistId(string name) =>
-        (long)(await Host.GetJsonAsync("/api/artists")).AsArray().First(a => (string)a!["name"]! == name)!["id"]!;
+    public Task<long> ArtistId(string name) => Host.IdAsync("/api/artists", "name", name);
 
-    public async Task<long> AlbumId(string title) =>
-        (long)(await Host.GetJsonAsync("/api/albums")).AsArray().First(a => (string)a!["title"]! == title)!["id"]!;
+    public Task<long> AlbumId(string title) => Host.IdAsync("/api/albums", "title", title);
 
     public async Task<List<JsonNode>> Tracks(string albumTitle) =>
         (await Host.GetJsonAsync($"/api/albums/{await AlbumId(albumTitle)}/tracks")).AsArray().Select(t => t!).ToList();

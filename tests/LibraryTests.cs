@@ -152,8 +152,7 @@ public class ScanTests
 
         File.Delete(Path.Combine(lib.Root1, "Alpha Band", "First Light", "02 - Morning Run.wav"));
         await host.ScanAsync();
-        var albums = await host.GetJsonAsync("/api/albums");
-        var firstLight = albums.AsArray().First(a => (string)a!["title"]! == "First Light")!["id"];
+        var firstLight = await host.IdAsync("/api/albums", "title", "First Light");
         var titles = (await host.GetJsonAsync($"/api/albums/{firstLight}/tracks")).AsArray().Select(t => (string)t!["title"]!);
         Assert.Equal(new[] { "Dawn", "Long Road" }, titles);
     }
@@ -168,9 +167,9 @@ public class ScanTests
         Assert.Equal(8, (int)scan["filesSeen"]!);
         Assert.Equal(8, (int)scan["tracksUpserted"]!);
         Assert.Equal(1, (int)scan["errors"]!);
-        var album = (await host.GetJsonAsync("/api/albums")).AsArray().First(a => (string)a!["title"]! == "First Light")!;
-        Assert.Equal(1999, (int)album["year"]!);
-        var track = (await host.GetJsonAsync($"/api/albums/{album["id"]}/tracks"))[0]!;
+        var album = await host.IdAsync("/api/albums", "title", "First Light");
+        Assert.Equal(1999, (int)(await host.GetJsonAsync($"/api/albums/{album}"))["year"]!);
+        var track = (await host.GetJsonAsync($"/api/albums/{album}/tracks"))[0]!;
         Assert.Equal(("Dawn", 1200, 8000), ((string)track["title"]!, (int)track["durationMs"]!, (int)track["sampleRate"]!));
     }
 }
