@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -27,7 +28,7 @@ public static class LanInterfaces
         }
         catch (NetworkInformationException) { }
         return list.OrderBy(x => x.Nic, StringComparer.Ordinal)
-            .ThenBy(x => BitConverter.ToUInt32(x.Ip.GetAddressBytes().Reverse().ToArray()))
+            .ThenBy(x => BinaryPrimitives.ReadUInt32BigEndian(x.Ip.GetAddressBytes()))
             .Select(x => x.Ip).ToList();
     }
 }
