@@ -321,7 +321,7 @@ X509Certificate2 Leaf(string host)
     req.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
     req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
     req.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(ca, true, false));
-    using var cert = req.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), RandomNumberGenerator.GetBytes(12));
+    using var cert = req.Create(ca, ca.NotBefore, ca.NotAfter, RandomNumberGenerator.GetBytes(12));
     using var withKey = cert.CopyWithPrivateKey(key);
     return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
 }
