@@ -184,10 +184,14 @@ public class PlaybackTests(LibraryFixture lib)
         await s.SendAsync(new { type = "pause", zoneId = "nowhere" });
         await s.SendAsync(new { type = "play", zoneId = own, trackIds = Array.Empty<long>() });
         await s.SendAsync(new { type = "play", zoneId = own, crateId = (long)crate! });
-        for (int i = 0; i < 5; i++)
+        // Only the mode names: numbers and flag lists are not modes.
+        foreach (var mode in new[] { "7", "2", "off, all" })
+            await s.SendAsync(new { type = "repeat", zoneId = own, mode });
+        for (int i = 0; i < 8; i++)
             await s.WaitAsync(m => (string?)m["type"] == "error");
 
         await s.SendAsync(new { type = "volume", zoneId = own, volume = 40 });
-        await s.StateAsync(own, m => (int)m["volume"]! == 40);
+        var state = await s.StateAsync(own, m => (int)m["volume"]! == 40);
+        Assert.Equal("off", (string?)state["repeat"]);
     }
 }

@@ -221,7 +221,7 @@ public sealed class PlaybackHub
                     }
                     break;
                 case "repeat":
-                    if (!Enum.TryParse<RepeatMode>(Str(cmd, "mode"), ignoreCase: true, out var mode)) return "Repeat is off, all or one.";
+                    if (Str(cmd, "mode") is not { } m || !m.All(char.IsLetter) || !Enum.TryParse<RepeatMode>(m, ignoreCase: true, out var mode)) return "Repeat is off, all or one.";
                     z.Repeat = mode;
                     break;
                 case "position" or "ended":
