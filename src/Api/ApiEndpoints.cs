@@ -363,8 +363,10 @@ public static class ApiEndpoints
                 }),
             }));
 
-        app.MapDelete("/api/photos/{id:long}", (long id, LibraryRepository repo) =>
+        app.MapDelete("/api/photos/{id:long}", (long id, HttpContext ctx, LibraryRepository repo) =>
         {
+            if (!RemoteAccessGate.IsLocal(ctx.Connection.RemoteIpAddress))
+                return Results.Json(new { error = "Editing photos is only allowed from your home network." }, statusCode: 403);
             var removed = repo.DeleteArtistPhotoAny(id);
             if (removed is not null)
             {
@@ -459,8 +461,10 @@ public static class ApiEndpoints
             return Results.Json(new { ok = true });
         });
 
-        app.MapPost("/api/photos/clear", (LibraryRepository repo) =>
+        app.MapPost("/api/photos/clear", (HttpContext ctx, LibraryRepository repo) =>
         {
+            if (!RemoteAccessGate.IsLocal(ctx.Connection.RemoteIpAddress))
+                return Results.Json(new { error = "Editing photos is only allowed from your home network." }, statusCode: 403);
             var removed = repo.DeleteAllArtistPhotos();
             foreach (var path in removed)
             {
