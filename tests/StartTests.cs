@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
 
 namespace Cylevio.Server.Tests;
 
@@ -14,6 +15,39 @@ public class StartTests
         Assert.Equal(0, (int)stats["tracks"]!);
         var about = await host.GetJsonAsync("/api/about");
         Assert.Equal("Linux", (string)about["os"]!);
+    }
+
+    /// <summary>A version 7 library with one playlist, made before the host starts on it.</summary>
+    private static string OldLibrary(string playlistsTable)
+    {
+        var root = TestHost.NewRoot();
+        Directory.CreateDirectory(Path.Combine(root, "data"));
+        using var c = new SqliteConnection($"Data Source={Path.Combine(root, "data", "library.db")};Pooling=False");
+        c.Open();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = playlistsTable + "CREATE TABLE playlist_tracks(playlist_id INTEGER, track_id INTEGER, position INTEGER);"
+            + "INSERT INTO playlists(id, name) VALUES(1, 'Road trip'); PRAGMA user_version=7;";
+        cmd.ExecuteNonQuery();
+        return root;
+    }
+
+    [Fact]
+    public async Task AnOlderLibraryMovesItsPlaylistsToCratesOrKeepsThem()
+    {
+        var moved = OldLibrary("CREATE TABLE playlists(id INTEGER PRIMARY KEY, name TEXT, created_at INTEGER DEFAULT 1, updated_at INTEGER DEFAULT 1);");
+        await using (var host = await TestHost.StartAsync(root: moved))
+            Assert.Equal("Road trip", (string)(await host.GetJsonAsync("/api/crates"))[0]!["name"]!);
+
+        // A playlist that can't be copied stays where it was, for a later start.
+        var kept = OldLibrary("CREATE TABLE playlists(id INTEGER PRIMARY KEY, name TEXT);");
+        await using (var host = await TestHost.StartAsync(root: kept))
+        {
+            using var c = new SqliteConnection($"Data Source={Path.Combine(kept, "data", "library.db")};Pooling=False");
+            c.Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = "SELECT name FROM playlists;";
+            Assert.Equal("Road trip", cmd.ExecuteScalar());
+        }
     }
 
     [Fact]

@@ -81,19 +81,27 @@ public sealed class Database
             TryExec(c, "ALTER TABLE albums ADD COLUMN has_embedded_art INTEGER NOT NULL DEFAULT 0;");
         }
         // The crates table already exists from the schema. Rows are copied with their ids so
-        // crate_tracks.crate_id still points at the right crate. Copying comes before dropping, so
-        // the old tables are only removed after their rows have been read.
+        // crate_tracks.crate_id still points at the right crate. Copying and dropping are one
+        // transaction, so the old tables are only removed once their rows have been copied.
         if (current > 0 && current < 8) // crates — migrate before stamping the new version
         {
             // cover_track_id is not copied, so migrated crates start with no pinned cover and use
             // the first track's album.
-            TryExec(c, "INSERT INTO crates(id,name,created_at,updated_at) SELECT id,name,created_at,updated_at FROM playlists;");
-            TryExec(c, "INSERT INTO crate_tracks(crate_id,track_id,position) SELECT playlist_id,track_id,position FROM playlist_tracks;");
-            TryExec(c, "DROP TABLE IF EXISTS playlist_tracks;");
-            TryExec(c, "DROP TABLE IF EXISTS playlists;");
+            try
+            {
+                Exec(c, "BEGIN;");
+                Exec(c, "INSERT INTO crates(id,name,created_at,updated_at) SELECT id,name,created_at,updated_at FROM playlists;");
+                Exec(c, "INSERT INTO crate_tracks(crate_id,track_id,position) SELECT playlist_id,track_id,position FROM playlist_tracks;");
+                TryExec(c, "DROP TABLE IF EXISTS playlist_tracks;");
+                TryExec(c, "DROP TABLE IF EXISTS playlists;");
+                Exec(c, "COMMIT;");
+            }
+            // A copy that fails keeps the old tables and the old version, so the next start tries
+            // again and no playlist is lost.
+            catch (SqliteException) { Exec(c, "ROLLBACK;"); return; }
         }
         // A fresh database goes from 0 to 8 here, and an upgraded one is stamped only after its
-        // steps ran. A database already at 8 or higher is left unstamped.
+        // steps ran and its playlists moved. A database already at 8 or higher is left unstamped.
         if (current < 8) SetUserVersion(c, SchemaVersion);
     }
 
@@ -130,7 +138,7 @@ public sealed class Database
     }
 
     /// <summary>
-    /// Every exception is swallowed, not just "duplicate column". A failing upgrade step leaves no
+    /// Every exception is swallowed, not just "duplicate column". A failing column step leaves no
     /// trace, and the version is stamped anyway.
     /// </summary>
     static void TryExec(SqliteConnection c, string sql) { try { Exec(c, sql); } catch { /* already present */ } }
