@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Cylevio.Server.Artwork;
 
 namespace Cylevio.Server.Tests;
 
@@ -86,6 +88,12 @@ public class EnrichmentTests
         var done = await WaitDoneAsync(host, "/api/tags/status", 10);
         Assert.Equal(3, (int)done["state"]!);
         Assert.True((int)done["processed"]! < (int)done["total"]!);
+
+        // Cancelled the moment it is started, a run still ends and frees the way for the next.
+        var tags = host.App.Services.GetRequiredService<TagEnricher>();
+        Assert.True(tags.Start());
+        tags.Cancel();
+        Assert.Equal(3, (int)(await WaitDoneAsync(host, "/api/tags/status", 10))["state"]!);
     }
 
     [Fact]
@@ -104,6 +112,11 @@ public class EnrichmentTests
         Assert.Equal(HttpStatusCode.Conflict, early.Status);
         Assert.Equal("Please use Find missing artwork first", (string)early.Body!["error"]!);
 
+        // Each pass, cancelled the moment it is started, still ends and frees the way.
+        var artwork = host.App.Services.GetRequiredService<ArtworkEnricher>();
+        Assert.True(artwork.Start());
+        artwork.Cancel();
+        Assert.Equal(3, (int)(await WaitDoneAsync(host, "/api/enrich/status", 10))["state"]!);
         Assert.Equal(HttpStatusCode.Accepted, (await host.Http.PostAsync("/api/enrich/start", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await host.Http.PostAsync("/api/enrich/start", null)).StatusCode);
         var done = await WaitDoneAsync(host, "/api/enrich/status");
@@ -119,6 +132,10 @@ public class EnrichmentTests
         Assert.NotNull((await host.GetJsonAsync("/api/dashboard"))["lastUpdated"]!["artwork"]);
         Assert.True((bool)(await host.GetJsonAsync("/api/photos/available"))["available"]!);
 
+        var photos = host.App.Services.GetRequiredService<PhotoEnricher>();
+        Assert.True(photos.Start());
+        photos.Cancel();
+        Assert.Equal(3, (int)(await WaitDoneAsync(host, "/api/photos/status", 10))["state"]!);
         Assert.Equal(HttpStatusCode.Accepted, (await host.Http.PostAsync("/api/photos/start", null)).StatusCode);
         Assert.Equal(2, (int)(await WaitDoneAsync(host, "/api/photos/status"))["state"]!);
         var delta = await host.IdAsync("/api/artists", "name", "Delta");

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Cylevio.Server.Scanning;
 
 namespace Cylevio.Server.Tests;
 
@@ -144,6 +146,8 @@ public class ScanTests
         var root = TestHost.NewRoot();
         var lib = new Library(root);
         await using var host = await TestHost.StartAsync(new[] { lib.Root1 }, root);
+        // A scan cancelled before it starts leaves the way free for the next one.
+        await host.App.Services.GetRequiredService<ScanService>().StartScanAsync(new CancellationToken(true));
         var first = await host.ScanAsync();
         Assert.Equal(2, (int)first["state"]!);
         Assert.Equal(8, (int)first["filesSeen"]!);

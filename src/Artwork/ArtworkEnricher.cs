@@ -75,7 +75,7 @@ public sealed class ArtworkEnricher
                 _gate.Exit();
                 cts.Dispose();
             }
-        }, cts.Token);
+        });
         return true;
     }
 

@@ -80,9 +80,8 @@ public sealed class PhotoEnricher
         s.State = EnrichState.Running; s.StartedMs = Now(); s.FinishedMs = 0;
         s.Total = 0; s.Processed = 0; s.PhotosAdded = 0; s.NotFound = 0; s.Errors = 0; s.Current = null;
 
-        // The token passed to Task.Run only matters if cancelled before the task starts; the
-        // finally block then never runs, so cancelling this early would leave the gate and flag
-        // held.
+        // No token goes to Task.Run: the task always starts, so a cancel that comes before it does
+        // still ends in the finally block, which frees the gate and the flag.
         _ = Task.Run(async () =>
         {
             try { await RunAsync(cts.Token); }
@@ -104,7 +103,7 @@ public sealed class PhotoEnricher
                 _gate.Exit();
                 cts.Dispose();
             }
-        }, cts.Token);
+        });
         return true;
     }
 

@@ -80,7 +80,7 @@ public sealed class TagEnricher
                 _gate.Exit();
                 cts.Dispose();
             }
-        }, cts.Token);
+        });
         return true;
     }
 

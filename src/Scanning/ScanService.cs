@@ -41,7 +41,7 @@ public sealed class ScanService
                 Status.State = ScanState.Failed;
             }
             finally { Interlocked.Exchange(ref _running, 0); }
-        }, ct);
+        });
     }
 
     private async Task RunAsync(CancellationToken ct)
