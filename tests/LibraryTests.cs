@@ -133,11 +133,17 @@ public class ScanTests
     {
         var root = TestHost.NewRoot();
         var lib = new Library(root);
+        // Untagged, in a disc folder: the artist comes from the folder above the album.
+        var live = Path.Combine(lib.Root2, "Solo Artist", "Live Set", "CD1", "01 - Opening.wav");
+        Library.Wav(live, 0.5, "Opening", "", "", 1);
+        using (var f = TagLib.File.Create(live)) { f.RemoveTags(TagLib.TagTypes.AllTags); f.Save(); }
         await using var host = await TestHost.StartAsync(new[] { lib.Root1 }, root);
         Assert.Equal(HttpStatusCode.BadRequest, (await host.PostJsonAsync("/api/roots", new { path = Path.Combine(root, "nowhere") })).Status);
         Assert.Equal(HttpStatusCode.Accepted, (await host.PostJsonAsync("/api/roots", new { path = lib.Root2 })).Status);
         var roots = (await host.GetJsonAsync("/api/roots")).AsArray().Select(r => (string)r!["path"]!).ToList();
         Assert.Equal(new[] { lib.Root1, lib.Root2 }, roots);
+        await host.ScanAsync();
+        Assert.Contains("Solo Artist", (await host.GetJsonAsync("/api/artists")).AsArray().Select(a => (string)a!["name"]!));
     }
 
     [Fact]

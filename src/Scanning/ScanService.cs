@@ -272,6 +272,13 @@ public sealed class ScanService
             var albumKey = cdFolder && artistFolder != null
                 ? Text.Fold(artistFolder) + "|disc|" + Text.Fold(albumTitle)
                 : Text.Fold(dir);
+            // A disc-only folder such as "CD2" sits inside its album folder, so its artist folder is
+            // one level further up (the album key above is left as it was).
+            if (m1.Success && artistFolder != null)
+            {
+                artistFolder = Path.GetDirectoryName(artistFolder);
+                if (artistFolder != null && PathEquals(artistFolder, d.RootPath)) artistFolder = null;
+            }
 
             // A tag value of 0 or less counts as missing, so the leading number in the filename is
             // used. For example, "07 - Song" gives track 7.
