@@ -38,10 +38,10 @@ public sealed class ArtworkSources
             {
                 // Wait time is the rest of the interval since the last call. With _minMs 1000 and
                 // a last call 300 ms ago, this waits 700 ms.
-                var wait = _minMs - (int)(Environment.TickCount64 - _lastMs);
+                var wait = _minMs - (Environment.TickCount64 - _lastMs);
                 if (wait > 0)
                 {
-                    await Task.Delay(wait, ct);
+                    await Task.Delay((int)wait, ct);
                 }
 
                 // The stamp is taken after the delay, so spacing is measured from when each call
