@@ -525,7 +525,8 @@ WHERE (last_seen_scan IS NULL OR last_seen_scan <> @scan)
         Run(conn, tx2, "INSERT INTO search_index(entity_type, entity_id, name, folded) SELECT 'album', id, title, sort_title FROM albums WHERE is_present = 1;");
         Run(conn, tx2, "INSERT INTO search_index(entity_type, entity_id, name, folded) SELECT 'track', id, title, COALESCE(sort_title,'') || ' ' || COALESCE(track_artist_name,'') FROM tracks WHERE is_present = 1;");
 
-        Run(conn, tx2, "UPDATE roots SET last_scan_utc = @t;", ("@t", DateTimeOffset.UtcNow.ToString("o")));
+        Run(conn, tx2, "UPDATE roots SET last_scan_utc = @t WHERE id IN (SELECT value FROM json_each(@roots));",
+            ("@t", DateTimeOffset.UtcNow.ToString("o")), ("@roots", "[" + string.Join(",", scannedRootIds) + "]"));
         tx2.Commit();
     }
 
