@@ -167,7 +167,7 @@ public sealed class TailscaleService
                         handlers.ValueKind == JsonValueKind.Object)
                         foreach (var route in handlers.EnumerateObject())
                             if (route.Value.TryGetProperty("Proxy", out var proxy)
-                                && (proxy.GetString() ?? "").Contains($"127.0.0.1:{port}"))
+                                && (proxy.GetString() ?? "").TrimEnd('/').EndsWith($"127.0.0.1:{port}"))
                                 return true;
         }
         catch { }
