@@ -57,7 +57,8 @@ public sealed class MdnsResponder : BackgroundService
 
         // ReuseAddress and non-exclusive use let this socket share UDP 5353 with other mDNS
         // listeners on the host; Bind would otherwise fail when one is already running.
-        var sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = false };
+        // Stored before Bind, so StopAsync disposes it even when binding fails.
+        var sock = _sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = false };
         sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         sock.Bind(new IPEndPoint(IPAddress.Any, MdnsPort));
         foreach (var ip in _ips)
@@ -72,7 +73,6 @@ public sealed class MdnsResponder : BackgroundService
         // Outgoing multicast leaves through the first LAN address when the OS accepts it.
         try { sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, _ips[0].GetAddressBytes()); }
         catch { /* multi-homed: OS default is acceptable */ }
-        _sock = sock;
 
         var target = new IPEndPoint(MulticastV4, MdnsPort);
         _log.LogInformation("mDNS responder advertising {Fqdn} -> {Ips}", _fqdn, string.Join(", ", _ips));

@@ -54,7 +54,7 @@ public sealed class DiscoveryService : BackgroundService
     public PeerInfo Self => new()
     {
         InstanceId = _instanceId,
-        DisplayName = Environment.MachineName,
+        DisplayName = DisplayName(),
         Ip = LanInterfaces.GetLanIPv4().FirstOrDefault()?.ToString() ?? "",
         Port = _settings.Current.Port,
         Version = _version,
@@ -94,7 +94,8 @@ public sealed class DiscoveryService : BackgroundService
             return;
         }
 
-        var sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
+        // Stored before Bind, so StopAsync disposes it even when binding fails.
+        var sock = _sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
         {
             ExclusiveAddressUse = false,
         };
@@ -113,7 +114,6 @@ public sealed class DiscoveryService : BackgroundService
         // Beacons leave through the first LAN address.
         try { sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, addrs[0].GetAddressBytes()); }
         catch { /* best effort */ }
-        _sock = sock;
 
         _log.LogInformation("LAN discovery on {Ips} (advertise={Adv})", string.Join(", ", addrs), _settings.Current.DiscoveryAdvertise);
         await Task.WhenAll(SendLoop(sock, stop), ReceiveLoop(sock, stop));
