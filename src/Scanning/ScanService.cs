@@ -486,6 +486,9 @@ ON CONFLICT(path) DO UPDATE SET
     // ---- finalise: presence reconcile, FTS, artist resolution ----
     private void Finalise(long scanId, List<long> scannedRootIds)
     {
+        // Root ids are passed as a JSON array for json_each, for example "[1,3]". An empty
+        // list gives "[]", which marks nothing.
+        var rootsJson = "[" + string.Join(",", scannedRootIds) + "]";
         using var conn = _db.Open();
         using (var tx = conn.BeginTransaction())
         {
@@ -497,9 +500,7 @@ ON CONFLICT(path) DO UPDATE SET
 WHERE (last_seen_scan IS NULL OR last_seen_scan <> @scan)
   AND root_id IN (SELECT value FROM json_each(@roots));";
                 cmd.Parameters.AddWithValue("@scan", scanId);
-                // Root ids are passed as a JSON array for json_each, for example "[1,3]". An empty
-                // list gives "[]", which marks nothing.
-                cmd.Parameters.AddWithValue("@roots", "[" + string.Join(",", scannedRootIds) + "]");
+                cmd.Parameters.AddWithValue("@roots", rootsJson);
                 cmd.ExecuteNonQuery();
             }
             tx.Commit();
@@ -526,7 +527,7 @@ WHERE (last_seen_scan IS NULL OR last_seen_scan <> @scan)
         Run(conn, tx2, "INSERT INTO search_index(entity_type, entity_id, name, folded) SELECT 'track', id, title, COALESCE(sort_title,'') || ' ' || COALESCE(track_artist_name,'') FROM tracks WHERE is_present = 1;");
 
         Run(conn, tx2, "UPDATE roots SET last_scan_utc = @t WHERE id IN (SELECT value FROM json_each(@roots));",
-            ("@t", DateTimeOffset.UtcNow.ToString("o")), ("@roots", "[" + string.Join(",", scannedRootIds) + "]"));
+            ("@t", DateTimeOffset.UtcNow.ToString("o")), ("@roots", rootsJson));
         tx2.Commit();
     }
 
