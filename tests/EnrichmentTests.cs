@@ -77,7 +77,7 @@ public class EnrichmentTests
 
         // Adding the folder starts a scan of 4000 new files, which takes a second or so.
         Assert.Equal(HttpStatusCode.Accepted, (await host.PostJsonAsync("/api/roots", new { path = many })).Status);
-        await Task.Delay(50);
+        for (int i = 0; i < 100 && (int)(await host.GetJsonAsync("/api/scan/status"))["state"]! != 1; i++) await Task.Delay(10);
         var refused = await host.PostJsonAsync("/api/tags/start", null);
         Assert.Equal(HttpStatusCode.Conflict, refused.Status);
         Assert.Equal("Library is scanning — try again shortly", (string)refused.Body!["error"]!);
