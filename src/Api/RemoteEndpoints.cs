@@ -86,7 +86,7 @@ public static class RemoteEndpoints
 
             // Cookie expiry matches the 90-day session. Secure follows the request, so plain-HTTP
             // LAN use still gets the cookie.
-            ctx.Response.Cookies.Append("octo_sess", auth.IssueSession(TimeSpan.FromDays(90)), new CookieOptions
+            ctx.Response.Cookies.Append(RemoteAccessGate.SessionCookie, auth.IssueSession(TimeSpan.FromDays(90)), new CookieOptions
             {
                 HttpOnly = true,
                 Secure = ctx.Request.IsHttps,
@@ -99,7 +99,7 @@ public static class RemoteEndpoints
 
         app.MapPost("/api/remote/logout", (HttpContext ctx) =>
         {
-            ctx.Response.Cookies.Delete("octo_sess");
+            ctx.Response.Cookies.Delete(RemoteAccessGate.SessionCookie);
             return Results.Json(new { ok = true });
         });
 

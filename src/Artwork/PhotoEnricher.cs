@@ -41,7 +41,7 @@ public sealed class PhotoEnricher
     public bool BlockedByOther { get; private set; }
     public bool BlockedNoArtwork { get; private set; }
     /// <summary>Artwork enrichment must have run first.</summary>
-    public bool ArtworkReady() => _repo.GetMeta("artwork_enriched_at") is not null;
+    public bool ArtworkReady() => _repo.GetMeta(MetaKeys.ArtworkEnrichedAt) is not null;
 
     public void Cancel()
     {

@@ -124,13 +124,13 @@ public sealed class TagEnricher
 
                 var tags = new List<EntityTag>();
                 if (kind is not null)
-                    tags.Add(new EntityTag { Type = "kind", Value = kind });
+                    tags.Add(new EntityTag { Type = TagType.Kind, Value = kind });
                 if (gender is not null)
-                    tags.Add(new EntityTag { Type = "gender", Value = gender });
+                    tags.Add(new EntityTag { Type = TagType.Gender, Value = gender });
                 // At most six genres are kept per artist or album, in the order the source returns
                 // them.
                 foreach (var g in info.Genres.Take(6))
-                    tags.Add(new EntityTag { Type = "genre", Value = g.Name, Score = g.Count });
+                    tags.Add(new EntityTag { Type = TagType.Genre, Value = g.Name, Score = g.Count });
 
                 _repo.SaveEntityTags("artist", ar.Id, tags);
                 // Marked checked only after tags are saved; a failure above leaves the artist
@@ -138,7 +138,7 @@ public sealed class TagEnricher
                 _repo.SetArtistTagsChecked(ar.Id, mbid);
                 // An artist counts as classified if either kind or gender is known.
                 if (kind is not null || gender is not null) s.Classified++;
-                s.GenresAdded += tags.Count(t => t.Type == "genre");
+                s.GenresAdded += tags.Count(t => t.Type == TagType.Genre);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -164,7 +164,7 @@ public sealed class TagEnricher
 
                 var tags = info.Genres.Take(6).Select(g => new EntityTag
                 {
-                    Type = "genre",
+                    Type = TagType.Genre,
                     Value = g.Name,
                     Score = g.Count
                 }).ToList();

@@ -8,8 +8,7 @@ namespace Cylevio.Server.Data;
 public sealed class Database
 {
     /// <summary>
-    /// Init stamps this value, but its guard compares with a literal 8. A bump needs a new
-    /// migration block and a matching change to that guard.
+    /// Init stamps this value on any database below it. A bump needs a new migration block.
     /// </summary>
     const int SchemaVersion = 8; // 2: +tracks.tag_album_artist, +albums.artist_folder
                                  // 3: +artists.tags_checked_at, +albums.tags_checked_at (enrichment)
@@ -102,7 +101,7 @@ public sealed class Database
         }
         // A fresh database goes from 0 to 8 here, and an upgraded one is stamped only after its
         // steps ran and its playlists moved. A database already at 8 or higher is left unstamped.
-        if (current < 8) SetUserVersion(c, SchemaVersion);
+        if (current < SchemaVersion) SetUserVersion(c, SchemaVersion);
     }
 
     public void SeedRoots(IEnumerable<string> roots)

@@ -666,7 +666,7 @@ WHERE ct.crate_id = @id AND t.is_present = 1 ORDER BY ct.position;", new { id })
         var lastTagging = con.ExecuteScalar<long?>(
             "SELECT MAX(m) FROM (SELECT MAX(tags_checked_at) m FROM albums WHERE is_present=1 UNION ALL SELECT MAX(tags_checked_at) FROM artists WHERE is_present=1);");
         // A missing or non-numeric meta value gives null.
-        var lastArtwork = long.TryParse(GetMeta("artwork_enriched_at"), out var la) ? (long?)la : null;
+        var lastArtwork = long.TryParse(GetMeta(MetaKeys.ArtworkEnrichedAt), out var la) ? (long?)la : null;
 
         return new
         {
