@@ -237,7 +237,7 @@ static class Program
             (zone, h) => new Cylevio.Server.Playback.ServerZoneRenderer(
                 zone, h,
                 app.Services.GetRequiredService<LibraryRepository>(),
-                app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Cylevio.Server.Playback.ServerZoneRenderer>>()));
+                app.Services.GetRequiredService<ILogger<Cylevio.Server.Playback.ServerZoneRenderer>>()));
 
         // Configured library roots → library_root rows
         var roots = builder.Configuration.GetSection("Library:Roots").Get<string[]>() ?? Array.Empty<string>();

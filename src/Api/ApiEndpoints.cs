@@ -71,8 +71,8 @@ public static class ApiEndpoints
             var trackIds = hits.Where(h => h.Type == "track").Select(h => h.Id).ToList();
             return Results.Json(new
             {
-                artists = artistIds.Select(lib.GetArtist).Where(x => x is not null).Select(x => (object)ArtistDto(x!)),
-                albums = albumIds.Select(lib.GetAlbum).Where(x => x is not null).Select(x => (object)AlbumDto(x!)),
+                artists = artistIds.Select(lib.GetArtist).Where(x => x is not null).Select(x => ArtistDto(x!)),
+                albums = albumIds.Select(lib.GetAlbum).Where(x => x is not null).Select(x => AlbumDto(x!)),
                 tracks = lib.GetTracksByIds(trackIds).Select(TrackDto),
             });
         });
@@ -290,12 +290,12 @@ public static class ApiEndpoints
             return Results.Json(new
             {
                 dbPath,
-                backups = Cylevio.Server.Core.BackupService.ListBackups(string.IsNullOrWhiteSpace(path) ? dbPath : path)
+                backups = BackupService.ListBackups(string.IsNullOrWhiteSpace(path) ? dbPath : path)
                     .Select(b => new { name = b.Name, path = b.Path, bytes = b.Bytes, modifiedUtc = b.ModifiedUtc }),
             });
         });
 
-        app.MapPost("/api/backup/export", (BackupRequest body, HttpContext ctx, Cylevio.Server.Core.BackupService bk) =>
+        app.MapPost("/api/backup/export", (BackupRequest body, HttpContext ctx, BackupService bk) =>
         {
             if (!RemoteAccessGate.IsLocal(ctx.Connection.RemoteIpAddress))
                 return Results.Json(new { error = "Backups can only be run from your home network." }, statusCode: 403);
@@ -307,7 +307,7 @@ public static class ApiEndpoints
                 : Results.Json(new { error = "Backup failed: " + msg }, statusCode: 500);
         });
 
-        app.MapPost("/api/backup/restore", (BackupRequest body, HttpContext ctx, Cylevio.Server.Core.BackupService bk) =>
+        app.MapPost("/api/backup/restore", (BackupRequest body, HttpContext ctx, BackupService bk) =>
         {
             if (!RemoteAccessGate.IsLocal(ctx.Connection.RemoteIpAddress))
                 return Results.Json(new { error = "Restore can only be run from your home network." }, statusCode: 403);

@@ -15,7 +15,7 @@ public sealed class ServerZoneRenderer : IZoneRenderer, IDisposable
 {
     private readonly ZoneSession _zone;
     private readonly PlaybackHub _hub;
-    private readonly Microsoft.Extensions.Logging.ILogger _log;
+    private readonly ILogger _log;
     private readonly System.Threading.Timer _timer;
     private readonly bool _deviceAvailable;
     private readonly object _gate = new();
@@ -34,7 +34,7 @@ public sealed class ServerZoneRenderer : IZoneRenderer, IDisposable
     private long _simStartTick;
     private float _volume = 0.8f;
 
-    public ServerZoneRenderer(ZoneSession zone, PlaybackHub hub, LibraryRepository lib, Microsoft.Extensions.Logging.ILogger<ServerZoneRenderer> log)
+    public ServerZoneRenderer(ZoneSession zone, PlaybackHub hub, LibraryRepository lib, ILogger<ServerZoneRenderer> log)
     {
         _zone = zone;
         _hub = hub;

@@ -340,7 +340,7 @@ public sealed class ScanService
         using var conn = _db.Open();
         // All writes share one transaction per batch of 400. Committing in batches keeps progress
         // durable without a commit for each row.
-        var tx0 = conn.BeginTransaction();
+        var tx = conn.BeginTransaction();
 
         int inBatch = 0;
         var lastInterim = DateTime.UtcNow;
@@ -348,12 +348,12 @@ public sealed class ScanService
         {
             try
             {
-                if (st.Unchanged) { TouchTrack(conn, tx0, st.Path, scanId); }
+                if (st.Unchanged) { TouchTrack(conn, tx, st.Path, scanId); }
                 else
                 {
-                    var albumId = GetOrCreateAlbum(conn, tx0, st, albumCache);
-                    UpsertTrack(conn, tx0, st, albumId, scanId);
-                    if (st.Unreadable) LogError(conn, tx0, st.Path, "metadata", st.Error ?? "unreadable");
+                    var albumId = GetOrCreateAlbum(conn, tx, st, albumCache);
+                    UpsertTrack(conn, tx, st, albumId, scanId);
+                    if (st.Unreadable) LogError(conn, tx, st.Path, "metadata", st.Error ?? "unreadable");
 
                     Interlocked.Increment(ref _upserted);
                     Status.TracksUpserted = _upserted;
@@ -369,7 +369,7 @@ public sealed class ScanService
             {
                 // The interim resolve runs between transactions because ResolveArtists and
                 // RollupAlbums open their own on this connection.
-                tx0.Commit(); tx0.Dispose();
+                tx.Commit(); tx.Dispose();
                 // Incremental: resolve already-written tracks to artists + roll up albums
                 // periodically so the library fills in as the scan runs (at most once every 4 s).
                 if (DateTime.UtcNow - lastInterim > TimeSpan.FromSeconds(4))
@@ -380,10 +380,10 @@ public sealed class ScanService
                     catch (Exception ex) { _log.LogDebug(ex, "Interim resolve skipped"); }
                     lastInterim = DateTime.UtcNow;
                 }
-                tx0 = conn.BeginTransaction(); inBatch = 0;
+                tx = conn.BeginTransaction(); inBatch = 0;
             }
         }
-        tx0.Commit(); tx0.Dispose();
+        tx.Commit(); tx.Dispose();
     }
 
     private long GetOrCreateAlbum(SqliteConnection c, SqliteTransaction tx, ScannedTrack st,
@@ -539,7 +539,7 @@ WHERE (last_seen_scan IS NULL OR last_seen_scan <> @scan)
         var trackGroups = LoadGroups(conn, "track_artist_name");
 
         var albums = conn.Query<(long Id, string? ArtistFolder)>(
-            "SELECT id Id, artist_folder ArtistFolder FROM albums;")!.ToList();
+            "SELECT id Id, artist_folder ArtistFolder FROM albums;").ToList();
         var artistCache = new Dictionary<string, long>();
         var albumFolderArtist = new Dictionary<long, string>();  // for image resolution later
 
@@ -547,9 +547,9 @@ WHERE (last_seen_scan IS NULL OR last_seen_scan <> @scan)
         {
             foreach (var a in albums)
             {
-                var tags = DropWatermarks(tagGroups!.GetValueOrDefault(a.Id));
-                var tagTitles = DropWatermarks(tagTitleGroups!.GetValueOrDefault(a.Id));
-                var extras = DropWatermarks(trackGroups!.GetValueOrDefault(a.Id));
+                var tags = DropWatermarks(tagGroups.GetValueOrDefault(a.Id));
+                var tagTitles = DropWatermarks(tagTitleGroups.GetValueOrDefault(a.Id));
+                var extras = DropWatermarks(trackGroups.GetValueOrDefault(a.Id));
 
                 // An album counts as a compilation when its tracks have more than one distinct
                 // artist or album-artist value, even if one album artist won the name.
@@ -620,7 +620,7 @@ WHERE id=@id;",
         tx.Commit();
     }
 
-    private static Dictionary<long, List<string>>? LoadGroups(SqliteConnection conn, string column, string extra = "")
+    private static Dictionary<long, List<string>> LoadGroups(SqliteConnection conn, string column, string extra = "")
     {
         var rows = conn.Query<(long AlbumId, string V)>(
             $"SELECT album_id AlbumId, {column} V FROM tracks " +
