@@ -1,7 +1,7 @@
 namespace Cylevio.Server.Core;
 
 /// <summary>
-/// The control surface the ZoneManager drives for the local-file renderer.
+/// The control surface the PlaybackHub drives for the local-file renderer.
 /// </summary>
 public interface IZoneRenderer
 {

@@ -1,7 +1,7 @@
 namespace Cylevio.Server.Artwork;
 
 /// <summary>
-/// The music-server-shapes subset of a MusicBrainz artist entity.
+/// The parts of a MusicBrainz artist entity that the tag pass uses.
 /// </summary>
 public sealed record MbArtistInfo(
     string? Type,
@@ -10,7 +10,7 @@ public sealed record MbArtistInfo(
     List<string>? MemberMbids);
 
 /// <summary>
-/// The music-server-shapes subset of a MusicBrainz release-group entity — for an album.
+/// The parts of a MusicBrainz release-group entity that the tag pass uses — for an album.
 /// </summary>
 public sealed record MbReleaseGroupInfo(
     List<MbGenre> Genres,
